@@ -1,0 +1,20 @@
+// The host's part and no more: the loader hands the plugins to the engine, a scene loads and frames run.
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+string root = Path.Combine(AppContext.BaseDirectory, "BepInEx");
+Paths.SetRoot(root);
+File.Delete(Path.Combine(root, "LogOutput.log"));
+
+Chainloader.Start(
+    typeof(QuietLogs.QuietLogsPlugin).Assembly);
+
+SceneManager.LoadScene("SurfaceScene");
+Debug.Log("[DbsContentApi] Loaded 3 items");
+Debug.Log("[DbsContentApi] Could not find material: Rock");
+Engine.Run(3f);
+Console.WriteLine($"Ran {Time.time:0.0} s of game time with {Chainloader.PluginInfos.Count} plugins");

@@ -1,0 +1,17 @@
+// Stand-in for the game's own classes: the attribute that marks a plugin as one of the game's mods.
+using System;
+
+[AttributeUsage(AttributeTargets.Class)]
+public class ContentWarningPluginAttribute : Attribute
+{
+    public ContentWarningPluginAttribute(string id, string version, bool vanillaCompatible)
+    {
+        Id = id;
+        Version = version;
+        VanillaCompatible = vanillaCompatible;
+    }
+
+    public string Id { get; }
+    public string Version { get; }
+    public bool VanillaCompatible { get; }
+}

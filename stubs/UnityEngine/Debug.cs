@@ -1,0 +1,28 @@
+// Stand-in for the Unity engine's log and application.
+using System;
+
+namespace UnityEngine
+{
+    public enum LogType { Error, Assert, Warning, Log, Exception }
+
+    public static class Debug
+    {
+        public static void Log(object message) => Send(message, LogType.Log);
+        public static void LogWarning(object message) => Send(message, LogType.Warning);
+        public static void LogError(object message) => Send(message, LogType.Error);
+        public static void LogException(Exception exception) => Send(exception, LogType.Exception);
+
+        private static void Send(object message, LogType type) =>
+            Application.RaiseLog(message?.ToString() ?? "Null", Environment.StackTrace, type);
+    }
+
+    public static class Application
+    {
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+
+        public static event LogCallback logMessageReceived;
+
+        internal static void RaiseLog(string condition, string stackTrace, LogType type) =>
+            logMessageReceived?.Invoke(condition, stackTrace, type);
+    }
+}

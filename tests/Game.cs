@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using BepInEx;
+using BepInEx.Bootstrap;
+using HarmonyLib;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests;
+
+/// <summary>
+/// The host for every test: one main thread loads all plugins once through the chainloader and then runs
+/// what a test hands it. The log is BepInEx's LogOutput.log in a folder of the test run.
+/// </summary>
+public static class Game
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "plugin-tests-" + Environment.ProcessId, "BepInEx");
+    private static readonly BlockingCollection<Action> work = new();
+
+    static Game()
+    {
+        Paths.SetRoot(Root);
+        var loaded = new ManualResetEventSlim();
+        var main = new Thread(() =>
+        {
+            Chainloader.Start(
+                typeof(QuietLogs.QuietLogsPlugin).Assembly);
+            SceneManager.LoadScene("SurfaceScene");
+            loaded.Set();
+            foreach (Action job in work.GetConsumingEnumerable()) job();
+        }) { IsBackground = true, Name = "Main" };
+        main.Start();
+        loaded.Wait();
+    }
+
+    public static string LogPath => Path.Combine(Root, "LogOutput.log");
+
+    /// <summary>Where the log ends now; <see cref="LogSince"/> reads what was written after it.</summary>
+    public static long Mark() => new FileInfo(LogPath).Length;
+
+    public static string LogSince(long mark)
+    {
+        using var stream = new FileStream(LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        stream.Position = mark;
+        return new StreamReader(stream).ReadToEnd();
+    }
+
+    /// <summary>Runs the action on the main thread and waits for it.</summary>
+    public static void OnMain(Action action)
+    {
+        Exception error = null;
+        using var done = new ManualResetEventSlim();
+        work.Add(() =>
+        {
+            try { action(); }
+            catch (Exception e) { error = e; }
+            finally { done.Set(); }
+        });
+        done.Wait();
+        if (error != null) throw new TargetInvocationException(error);
+    }
+
+    /// <summary>The plugin's next start: its patches are removed and a new instance wakes with its .cfg file.</summary>
+    public static T Restart<T>(string guid) where T : BaseUnityPlugin
+    {
+        new Harmony(guid).UnpatchAll(guid);
+        var old = Chainloader.PluginInfos[guid].Instance;
+        GameObject manager = old.gameObject;
+        UnityEngine.Object.Destroy(old);
+        return manager.AddComponent<T>();
+    }
+
+    public static string ConfigFile(string guid) => Path.Combine(Paths.ConfigPath, guid + ".cfg");
+}
