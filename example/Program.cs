@@ -11,7 +11,8 @@ Paths.SetRoot(root);
 File.Delete(Path.Combine(root, "LogOutput.log"));
 
 Chainloader.Start(
-    typeof(QuietLogs.QuietLogsPlugin).Assembly);
+    typeof(QuietLogs.QuietLogsPlugin).Assembly,
+    typeof(ConnectFix.ConnectFixPlugin).Assembly);
 
 SceneManager.LoadScene("SurfaceScene");
 Debug.Log("[DbsContentApi] Loaded 3 items");

@@ -30,7 +30,8 @@ public static class Game
         var main = new Thread(() =>
         {
             Chainloader.Start(
-                typeof(QuietLogs.QuietLogsPlugin).Assembly);
+                typeof(QuietLogs.QuietLogsPlugin).Assembly,
+                typeof(ConnectFix.ConnectFixPlugin).Assembly);
             SceneManager.LoadScene("SurfaceScene");
             loaded.Set();
             foreach (Action job in work.GetConsumingEnumerable()) job();

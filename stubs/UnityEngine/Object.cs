@@ -30,9 +30,9 @@ namespace UnityEngine
             if (IsNull(obj)) return;
             if (obj is GameObject go)
             {
+                go.transform.SetParent(null);
                 foreach (Transform child in go.transform.children.ToList()) Destroy(child.gameObject);
                 foreach (Component c in go.components.ToList()) Destroy(c);
-                go.transform.SetParent(null);
             }
             else if (obj is Component c && c.gameObject.components.Remove(c) && c is MonoBehaviour mb)
             {
@@ -187,5 +187,14 @@ namespace UnityEngine
             parent = newParent;
             newParent?.children.Add(this);
         }
+    }
+}
+
+namespace UnityEngine
+{
+    public static class Resources
+    {
+        /// <summary>Every live object of the type, active or not, scene objects and assets alike.</summary>
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live.OfType<T>().ToArray();
     }
 }
