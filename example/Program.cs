@@ -12,7 +12,8 @@ File.Delete(Path.Combine(root, "LogOutput.log"));
 
 Chainloader.Start(
     typeof(QuietLogs.QuietLogsPlugin).Assembly,
-    typeof(ConnectFix.ConnectFixPlugin).Assembly);
+    typeof(ConnectFix.ConnectFixPlugin).Assembly,
+    typeof(MonsterCount.MonsterCountPlugin).Assembly);
 
 SceneManager.LoadScene("SurfaceScene");
 Debug.Log("[DbsContentApi] Loaded 3 items");

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests;
 
-public class ConnectFixTests
+public class ConnectFixTests : GameTest
 {
     private static void SetLastUsed(int id) => AccessTools.Field(typeof(PhotonNetwork), "lastUsedViewSubIdStatic").SetValue(null, id);
 

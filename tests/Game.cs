@@ -14,6 +14,12 @@ using Xunit;
 
 namespace Tests;
 
+/// <summary>A test of a running game: the game has started before the test begins.</summary>
+public abstract class GameTest
+{
+    protected GameTest() => Game.Start();
+}
+
 /// <summary>
 /// The host for every test: one main thread loads all plugins once through the chainloader and then runs
 /// what a test hands it. The log is BepInEx's LogOutput.log in a folder of the test run.
@@ -31,7 +37,8 @@ public static class Game
         {
             Chainloader.Start(
                 typeof(QuietLogs.QuietLogsPlugin).Assembly,
-                typeof(ConnectFix.ConnectFixPlugin).Assembly);
+                typeof(ConnectFix.ConnectFixPlugin).Assembly,
+                typeof(MonsterCount.MonsterCountPlugin).Assembly);
             SceneManager.LoadScene("SurfaceScene");
             loaded.Set();
             foreach (Action job in work.GetConsumingEnumerable()) job();
@@ -39,6 +46,9 @@ public static class Game
         main.Start();
         loaded.Wait();
     }
+
+    /// <summary>Starts the game once; every test class calls it before a test makes its objects.</summary>
+    public static void Start() { }
 
     public static string LogPath => Path.Combine(Root, "LogOutput.log");
 
@@ -75,6 +85,15 @@ public static class Game
         GameObject manager = old.gameObject;
         UnityEngine.Object.Destroy(old);
         return manager.AddComponent<T>();
+    }
+
+    /// <summary>Sets a plugin's setting as the user would and returns the value it had.</summary>
+    public static object Set(string guid, string section, string key, object value)
+    {
+        var entry = Chainloader.PluginInfos[guid].Instance.Config[new BepInEx.Configuration.ConfigDefinition(section, key)];
+        object old = entry.BoxedValue;
+        entry.BoxedValue = value;
+        return old;
     }
 
     public static string ConfigFile(string guid) => Path.Combine(Paths.ConfigPath, guid + ".cfg");

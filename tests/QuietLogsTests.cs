@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests;
 
-public class QuietLogsTests
+public class QuietLogsTests : GameTest
 {
     private const string Notice = "Hiding DB's Content API material messages (set in IxreRel.QuietLogs.cfg)";
 
