@@ -13,7 +13,8 @@ File.Delete(Path.Combine(root, "LogOutput.log"));
 Chainloader.Start(
     typeof(QuietLogs.QuietLogsPlugin).Assembly,
     typeof(ConnectFix.ConnectFixPlugin).Assembly,
-    typeof(MonsterCount.MonsterCountPlugin).Assembly);
+    typeof(MonsterCount.MonsterCountPlugin).Assembly,
+    typeof(MirageFix.MirageFixPlugin).Assembly);
 
 SceneManager.LoadScene("SurfaceScene");
 Debug.Log("[DbsContentApi] Loaded 3 items");

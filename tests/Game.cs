@@ -38,7 +38,8 @@ public static class Game
             Chainloader.Start(
                 typeof(QuietLogs.QuietLogsPlugin).Assembly,
                 typeof(ConnectFix.ConnectFixPlugin).Assembly,
-                typeof(MonsterCount.MonsterCountPlugin).Assembly);
+                typeof(MonsterCount.MonsterCountPlugin).Assembly,
+                typeof(MirageFix.MirageFixPlugin).Assembly);
             SceneManager.LoadScene("SurfaceScene");
             loaded.Set();
             foreach (Action job in work.GetConsumingEnumerable()) job();
