@@ -198,3 +198,10 @@ namespace UnityEngine
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live.OfType<T>().ToArray();
     }
 }
+
+namespace UnityEngine
+{
+    public class ScriptableObject : Object
+    {
+    }
+}

@@ -24,7 +24,7 @@ namespace ArtifactIdFix
         private void Awake()
         {
             Logger = base.Logger;
-            new Harmony("IxreRel.ArtifactIdFix").PatchAll(typeof(ArtifactIdFixPlugin));
+            new Harmony("IxreRel.ArtifactIdFix").CreateClassProcessor(typeof(ArtifactIdFixPlugin)).Patch();
             Logger.LogInfo($"ArtifactIdFix 1.0.0 has loaded!");
         }
 

@@ -1,0 +1,73 @@
+// Stand-in for the game's own classes: items, props, their databases and the content events that recordings hold.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using Zorro.Core;
+
+namespace Zorro.Core
+{
+    /// <summary>The game's asset singletons; the stand-in makes each one the first time it is asked for.</summary>
+    public class SingletonAsset<T> : ScriptableObject where T : SingletonAsset<T>, new()
+    {
+        private static T instance;
+        public static T Instance => instance ??= new T();
+    }
+}
+
+public class ItemDatabase : SingletonAsset<ItemDatabase>
+{
+    public Item[] Objects = new Item[0];
+}
+
+public class PropContentDatabase : SingletonAsset<PropContentDatabase>
+{
+    public PropContent[] Objects = new PropContent[0];
+}
+
+public class Item : ScriptableObject
+{
+    public byte id;
+    public string displayName;
+    public PropContent content;
+}
+
+public class PropContent : ScriptableObject
+{
+    public ushort id;
+    public bool isArtifact;
+}
+
+public abstract class ContentEvent
+{
+    public abstract ushort GetID();
+}
+
+namespace DefaultNamespace.ContentEvents
+{
+    public class ArtifactContentEvent : ContentEvent
+    {
+        public PropContent content;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override ushort GetID() => content.id;
+    }
+}
+
+public static class ContentEventIDMapper
+{
+    /// <summary>The game's generated events by ID; the game (a test or the example) fills it.</summary>
+    public static readonly Dictionary<ushort, Func<ContentEvent>> GeneratedEvents = new Dictionary<ushort, Func<ContentEvent>>();
+
+    /// <summary>The game's lookup: a database prop's ID gives its event, else a generated event's ID.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static ContentEvent GetContentEvent(ushort id)
+    {
+        PropContent prop = SingletonAsset<PropContentDatabase>.Instance.Objects.FirstOrDefault(p => p != null && p.id == id);
+        return prop != null ? new DefaultNamespace.ContentEvents.ArtifactContentEvent { content = prop } : GetContentEventGenerated(id);
+    }
+
+    public static ContentEvent GetContentEventGenerated(ushort id) =>
+        GeneratedEvents.TryGetValue(id, out Func<ContentEvent> make) ? make() : null;
+}
