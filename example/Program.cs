@@ -13,6 +13,7 @@ File.Delete(Path.Combine(root, "LogOutput.log"));
 Chainloader.Start(
     typeof(QuietLogs.QuietLogsPlugin).Assembly,
     typeof(ConnectFix.ConnectFixPlugin).Assembly,
+    typeof(VideoProgress.VideoProgressPlugin).Assembly,
     typeof(ArtifactIdFix.ArtifactIdFixPlugin).Assembly,
     typeof(MonsterCount.MonsterCountPlugin).Assembly,
     typeof(MirageFix.MirageFixPlugin).Assembly);

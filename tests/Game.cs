@@ -38,6 +38,7 @@ public static class Game
             Chainloader.Start(
                 typeof(QuietLogs.QuietLogsPlugin).Assembly,
                 typeof(ConnectFix.ConnectFixPlugin).Assembly,
+                typeof(VideoProgress.VideoProgressPlugin).Assembly,
                 typeof(ArtifactIdFix.ArtifactIdFixPlugin).Assembly,
                 typeof(MonsterCount.MonsterCountPlugin).Assembly,
                 typeof(MirageFix.MirageFixPlugin).Assembly);

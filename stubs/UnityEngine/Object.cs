@@ -87,6 +87,21 @@ namespace UnityEngine
 
         public void SetActive(bool value) => active = value;
 
+        /// <summary>As the engine does for a UI element: the object's Transform becomes a RectTransform.</summary>
+        internal void UseRectTransform()
+        {
+            if (transform is RectTransform) return;
+            Transform old = transform;
+            var rect = new RectTransform { gameObject = this, children = old.children, position = old.position };
+            foreach (Transform child in rect.children) child.parent = rect;
+            components[0] = rect;
+            Transform parent = old.parent;
+            old.SetParent(null);
+            rect.SetParent(parent);
+            old.destroyed = true;
+            Live.Remove(old);
+        }
+
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type type)
