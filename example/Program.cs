@@ -11,6 +11,7 @@ Paths.SetRoot(root);
 File.Delete(Path.Combine(root, "LogOutput.log"));
 
 Chainloader.Start(
+    typeof(WeeklyRecap.WeeklyRecapPlugin).Assembly,
     typeof(QuietLogs.QuietLogsPlugin).Assembly,
     typeof(ConnectFix.ConnectFixPlugin).Assembly,
     typeof(VideoProgress.VideoProgressPlugin).Assembly,

@@ -36,6 +36,7 @@ public static class Game
         var main = new Thread(() =>
         {
             Chainloader.Start(
+                typeof(WeeklyRecap.WeeklyRecapPlugin).Assembly,
                 typeof(QuietLogs.QuietLogsPlugin).Assembly,
                 typeof(ConnectFix.ConnectFixPlugin).Assembly,
                 typeof(VideoProgress.VideoProgressPlugin).Assembly,
@@ -97,6 +98,19 @@ public static class Game
         object old = entry.BoxedValue;
         entry.BoxedValue = value;
         return old;
+    }
+
+    /// <summary>A player of the room, in the game's player list, as the game spawns it.</summary>
+    public static global::Player Spawn(Photon.Realtime.Player owner, bool ai = false)
+    {
+        PlayerHandler.instance ??= new PlayerHandler();
+        var player = new GameObject(owner?.NickName ?? "Bot").AddComponent<global::Player>();
+        player.ai = ai;
+        player.refs.view = player.gameObject.AddComponent<Photon.Pun.PhotonView>();
+        player.refs.view.Owner = owner;
+        player.refs.view.ViewID = (owner?.ActorNumber ?? 0) * 1000 + 1;
+        PlayerHandler.instance.players.Add(player);
+        return player;
     }
 
     public static string ConfigFile(string guid) => Path.Combine(Paths.ConfigPath, guid + ".cfg");

@@ -42,6 +42,26 @@ public class PropContent : ScriptableObject
 public abstract class ContentEvent
 {
     public abstract ushort GetID();
+    public abstract string GetName();
+}
+
+/// <summary>What a clip's camera saw: each moment's content event and its score.</summary>
+public class ContentBuffer
+{
+    public List<BufferedContent> buffer = new List<BufferedContent>();
+
+    public float GetScore() => buffer.Sum(b => b.score);
+
+    public class BufferedContent
+    {
+        public ContentEventFrame frame;
+        public float score;
+    }
+}
+
+public struct ContentEventFrame
+{
+    public ContentEvent contentEvent;
 }
 
 namespace DefaultNamespace.ContentEvents
@@ -52,6 +72,8 @@ namespace DefaultNamespace.ContentEvents
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override ushort GetID() => content.id;
+
+        public override string GetName() => content.name;
     }
 }
 

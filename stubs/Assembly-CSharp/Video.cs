@@ -22,6 +22,13 @@ public class Clip
     public bool encoded;
     public bool hasBeenRecieved;
     public bool Valid { get; set; } = true;
+    public ContentBuffer contentBuffer;
+
+    public bool TryGetContentBuffer(ref ContentBuffer buffer)
+    {
+        buffer = contentBuffer;
+        return buffer != null;
+    }
 }
 
 public class CameraRecording
@@ -57,6 +64,36 @@ public class VideoChunks
 public class PhotonSendVideoHandler : RetrievableSingleton<PhotonSendVideoHandler>
 {
     public Dictionary<Guid, VideoChunks> m_VideoChunkDic = new Dictionary<Guid, VideoChunks>();
+}
+
+public class UploadVideoStation : MonoBehaviour
+{
+    /// <summary>The game's RPC when an uploaded video has been scored.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPC_OnEvaluationComplete(float score, byte[] videoHandleData)
+    {
+    }
+}
+
+public class SurfaceNetworkHandler : MonoBehaviour
+{
+    public static RoomStatsHolder RoomStats;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPCA_OnNewWeek(int currentRun)
+    {
+        if (RoomStats != null) RoomStats.CurrentRun = currentRun;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPC_QuotaFailed()
+    {
+    }
+}
+
+public class RoomStatsHolder
+{
+    public int CurrentRun;
 }
 
 public class ExtractVideoMachine : MonoBehaviour

@@ -1,8 +1,11 @@
-// Stand-in for the Photon network service client: PhotonNetwork and PhotonView.
+// Stand-in for the Photon network service client: one process is one client. The Host* calls are the
+// service's side: the example or a test puts this client in a room and acts as the other players.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using ExitGames.Client.Photon;
+using Photon.Realtime;
 using UnityEngine;
 
 namespace Photon.Pun
@@ -12,6 +15,13 @@ namespace Photon.Pun
         public const int MAX_VIEW_IDS = 1000;
         private static int lastUsedViewSubIdStatic;
         private static readonly Dictionary<int, int> lastUsedViewSubId = new Dictionary<int, int>();
+
+        public static Room CurrentRoom { get; private set; }
+        public static bool InRoom => CurrentRoom != null;
+        public static Player LocalPlayer { get; private set; } = new Player(1, "Player") { IsLocal = true };
+        public static Player MasterClient => CurrentRoom?.GetPlayer(CurrentRoom.MasterClientId);
+        public static bool IsMasterClient => InRoom && MasterClient == LocalPlayer;
+        public static Player[] PlayerListOthers => CurrentRoom?.Players.Values.Where(p => !p.IsLocal).ToArray() ?? new Player[0];
 
         /// <summary>
         /// A room object (owner 0) gets the next free ID after the last one used, from 1 to MAX_VIEW_IDS - 1,
@@ -36,12 +46,47 @@ namespace Photon.Pun
 
         public static PhotonView GetPhotonView(int viewID) =>
             Resources.FindObjectsOfTypeAll<PhotonView>().FirstOrDefault(v => v.ViewID == viewID);
+
+        /// <summary>The service's side: this client joins a room, as its master or not, with the other players given.</summary>
+        public static void HostJoinRoom(string name, bool asMaster, params Player[] others)
+        {
+            CurrentRoom = new Room(name);
+            CurrentRoom.Players[LocalPlayer.ActorNumber] = LocalPlayer;
+            foreach (Player p in others) CurrentRoom.Players[p.ActorNumber] = p;
+            CurrentRoom.MasterClientId = asMaster || others.Length == 0 ? LocalPlayer.ActorNumber : others[0].ActorNumber;
+            Callbacks(c => c.OnJoinedRoom());
+        }
+
+        /// <summary>The service's side: this client leaves its room.</summary>
+        public static void HostLeaveRoom()
+        {
+            CurrentRoom = null;
+            LocalPlayer.CustomProperties.Clear();
+            Callbacks(c => c.OnLeftRoom());
+        }
+
+        internal static void Callbacks(Action<MonoBehaviourPunCallbacks> callback)
+        {
+            foreach (MonoBehaviourPunCallbacks c in UnityEngine.Object.FindObjectsOfType(typeof(MonoBehaviourPunCallbacks)).Cast<MonoBehaviourPunCallbacks>().ToList())
+                callback(c);
+        }
     }
 
     public class PhotonView : MonoBehaviour
     {
         public int ViewID { get; set; }
-        public Photon.Realtime.Player Owner { get; set; }
+        public Player Owner { get; set; }
+    }
+
+    public class MonoBehaviourPunCallbacks : MonoBehaviour
+    {
+        public virtual void OnJoinedRoom() { }
+        public virtual void OnLeftRoom() { }
+        public virtual void OnPlayerEnteredRoom(Player newPlayer) { }
+        public virtual void OnPlayerLeftRoom(Player otherPlayer) { }
+        public virtual void OnMasterClientSwitched(Player newMasterClient) { }
+        public virtual void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps) { }
+        public virtual void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged) { }
     }
 }
 
@@ -49,7 +94,41 @@ namespace Photon.Realtime
 {
     public class Player
     {
-        public int ActorNumber { get; internal set; }
+        public Player(int actorNumber, string nickName)
+        {
+            ActorNumber = actorNumber;
+            NickName = nickName;
+        }
+
+        public int ActorNumber { get; }
         public string NickName { get; set; }
+        public bool IsLocal { get; internal set; }
+        public bool IsMasterClient => Pun.PhotonNetwork.MasterClient == this;
+        public Hashtable CustomProperties { get; } = new Hashtable();
+    }
+
+    public class Room
+    {
+        internal Room(string name) => Name = name;
+
+        public string Name { get; }
+        public Hashtable CustomProperties { get; } = new Hashtable();
+        internal Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
+        internal int MasterClientId { get; set; }
+
+        public Player GetPlayer(int id) => Players.TryGetValue(id, out Player p) ? p : null;
+    }
+}
+
+namespace ExitGames.Client.Photon
+{
+    /// <summary>The service's property table: a missing key reads as null.</summary>
+    public class Hashtable : Dictionary<object, object>
+    {
+        public new object this[object key]
+        {
+            get => TryGetValue(key, out object value) ? value : null;
+            set => base[key] = value;
+        }
     }
 }
