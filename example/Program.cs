@@ -11,13 +11,15 @@ Paths.SetRoot(root);
 File.Delete(Path.Combine(root, "LogOutput.log"));
 
 Chainloader.Start(
-    typeof(WeeklyRecap.WeeklyRecapPlugin).Assembly,
-    typeof(QuietLogs.QuietLogsPlugin).Assembly,
-    typeof(ConnectFix.ConnectFixPlugin).Assembly,
+    typeof(RussianFix.RussianFixPlugin).Assembly,
     typeof(VideoProgress.VideoProgressPlugin).Assembly,
     typeof(ArtifactIdFix.ArtifactIdFixPlugin).Assembly,
     typeof(MonsterCount.MonsterCountPlugin).Assembly,
-    typeof(MirageFix.MirageFixPlugin).Assembly);
+    typeof(MirageFix.MirageFixPlugin).Assembly,
+    typeof(WeeklyRecap.WeeklyRecapPlugin).Assembly,
+    typeof(QuietLogs.QuietLogsPlugin).Assembly,
+    typeof(ConnectFix.ConnectFixPlugin).Assembly,
+    typeof(Spookbox.Settings.LocalVolumeSetting).Assembly);
 
 SceneManager.LoadScene("SurfaceScene");
 Debug.Log("[DbsContentApi] Loaded 3 items");

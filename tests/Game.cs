@@ -36,14 +36,17 @@ public static class Game
         var main = new Thread(() =>
         {
             Chainloader.Start(
-                typeof(WeeklyRecap.WeeklyRecapPlugin).Assembly,
-                typeof(QuietLogs.QuietLogsPlugin).Assembly,
-                typeof(ConnectFix.ConnectFixPlugin).Assembly,
+                typeof(RussianFix.RussianFixPlugin).Assembly,
                 typeof(VideoProgress.VideoProgressPlugin).Assembly,
                 typeof(ArtifactIdFix.ArtifactIdFixPlugin).Assembly,
                 typeof(MonsterCount.MonsterCountPlugin).Assembly,
-                typeof(MirageFix.MirageFixPlugin).Assembly);
+                typeof(MirageFix.MirageFixPlugin).Assembly,
+                typeof(WeeklyRecap.WeeklyRecapPlugin).Assembly,
+                typeof(QuietLogs.QuietLogsPlugin).Assembly,
+                typeof(ConnectFix.ConnectFixPlugin).Assembly,
+                typeof(Spookbox.Settings.LocalVolumeSetting).Assembly);
             SceneManager.LoadScene("SurfaceScene");
+            Engine.Frame();
             loaded.Set();
             foreach (Action job in work.GetConsumingEnumerable()) job();
         }) { IsBackground = true, Name = "Main" };
@@ -88,6 +91,11 @@ public static class Game
         var old = Chainloader.PluginInfos[guid].Instance;
         GameObject manager = old.gameObject;
         UnityEngine.Object.Destroy(old);
+        // The old process's handlers end with it.
+        var sceneLoaded = typeof(SceneManager).GetField("sceneLoaded", BindingFlags.Static | BindingFlags.NonPublic);
+        var handlers = (Delegate)sceneLoaded.GetValue(null);
+        foreach (Delegate handler in handlers?.GetInvocationList() ?? Array.Empty<Delegate>())
+            if (handler.Target == (object)old) sceneLoaded.SetValue(null, Delegate.Remove((Delegate)sceneLoaded.GetValue(null), handler));
         return manager.AddComponent<T>();
     }
 
@@ -111,6 +119,14 @@ public static class Game
         player.refs.view.ViewID = (owner?.ActorNumber ?? 0) * 1000 + 1;
         PlayerHandler.instance.players.Add(player);
         return player;
+    }
+
+    /// <summary>Runs the action with the game's language set to Russian.</summary>
+    public static void InRussian(Action action)
+    {
+        UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale = UnityEngine.Localization.Locale.CreateLocale("ru");
+        try { action(); }
+        finally { UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale = null; }
     }
 
     public static string ConfigFile(string guid) => Path.Combine(Paths.ConfigPath, guid + ".cfg");

@@ -31,6 +31,49 @@ public class Item : ScriptableObject
     public byte id;
     public string displayName;
     public PropContent content;
+    public List<IHaveUIData> tooltips = new List<IHaveUIData>();
+
+    /// <summary>The game's rule: a name that is one of its localization keys gives that key's text.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetLocalizedDisplayName() =>
+        Enum.TryParse(name.Replace(" ", ""), out LocalizationKeys.Keys key) ? LocalizationKeys.GetLocalizedString(key) : displayName;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public IEnumerable<IHaveUIData> GetTootipData() => tooltips;
+}
+
+public struct ShopItem
+{
+    public Item Item;
+    public string DisplayName;
+
+    public ShopItem(Item item)
+    {
+        Item = item;
+        DisplayName = null;
+        UpdateLocalizedName();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateLocalizedName() => DisplayName = Item.GetLocalizedDisplayName();
+}
+
+/// <summary>Something that shows in the item's tooltip.</summary>
+public interface IHaveUIData
+{
+}
+
+/// <summary>A tooltip line: the key's action, and extended info built around it.</summary>
+public class ItemKeyTooltip : IHaveUIData
+{
+    public string m_text;
+    public string m_info;
+
+    public ItemKeyTooltip(string text, string info = null)
+    {
+        m_text = text;
+        m_info = info;
+    }
 }
 
 public class PropContent : ScriptableObject

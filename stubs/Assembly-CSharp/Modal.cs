@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Localization.Settings;
 using Zorro.Core;
 
 namespace Zorro.Core
@@ -74,11 +75,17 @@ public class Modal : RetrievableResourceSingleton<Modal>
     }
 }
 
+/// <summary>The game's own localized texts, in English and Russian.</summary>
 public static class LocalizationKeys
 {
-    public enum Keys { OkButton }
+    public enum Keys { OkButton, Flashlight }
 
-    private static readonly Dictionary<Keys, string> English = new Dictionary<Keys, string> { [Keys.OkButton] = "OK" };
+    private static readonly Dictionary<Keys, (string en, string ru)> Texts = new Dictionary<Keys, (string, string)>
+    {
+        [Keys.OkButton] = ("OK", "ОК"),
+        [Keys.Flashlight] = ("Flashlight", "Фонарик"),
+    };
 
-    public static string GetLocalizedString(Keys key) => English[key];
+    public static string GetLocalizedString(Keys key) =>
+        LocalizationSettings.SelectedLocale?.Identifier.Code == "ru" ? Texts[key].ru : Texts[key].en;
 }

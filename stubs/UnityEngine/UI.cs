@@ -1,4 +1,5 @@
 // Stand-in for the Unity engine's UI: rect transforms, graphics, TextMeshPro texts and fonts.
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -39,6 +40,16 @@ namespace TMPro
 
     public class TMP_FontAsset : ScriptableObject
     {
+        /// <summary>The letters the font has glyphs for; the game's asset (a test or the example) sets them.</summary>
+        public string characters = "";
+
+        public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false) =>
+            characters.IndexOf(character) >= 0;
+    }
+
+    public static class TMP_Settings
+    {
+        public static List<TMP_FontAsset> fallbackFontAssets { get; set; }
     }
 
     public class TMP_Text : Graphic
