@@ -130,4 +130,60 @@ public class RussianFixTests : GameTest
         Assert.Contains("Added 1 Cyrillic fallback fonts: Cyrillic font", Game.LogSince(mark));
         Object.Destroy(cyrillic);
     }
+
+    [Fact]
+    public void MusicBoxLines()
+    {
+        var volume = new Spookbox.Entries.VolumeEntry();
+        var tracks = new Spookbox.Entries.TrackEntry();
+        Assert.Equal(("Volume 40%", "No Tracks Found :["), (volume.GetString(), tracks.GetString()));
+        Game.InRussian(() => Assert.Equal(("громкость 40%", "Треков нет :["), (volume.GetString(), tracks.GetString())));
+    }
+
+    [Fact]
+    public void SettingsTabs()
+    {
+        ContentSettings.API.Settings.UI.SettingsTab modded = null;
+        Game.InRussian(() => modded = ContentSettings.API.Settings.UI.SettingsNavigation.Create("MODDED"));
+        Assert.Equal("ДРУГИЕ МОДЫ", modded.Name);
+        foreach (string name in new[] { "MODDED", "ДРУГИЕ МОДЫ" })
+        {
+            Assert.True(ContentSettings.API.SettingsLoader.HasTab(name));
+            Assert.True(ContentSettings.API.SettingsLoader.TryGetTab(name, out var found));
+            Assert.Same(modded, found);
+        }
+        Assert.Equal("EXTRAS", ContentSettings.API.Settings.UI.SettingsNavigation.Create("EXTRAS").Name);
+    }
+
+    [Fact]
+    public void MapScreenTexts()
+    {
+        var root = new GameObject("Map screen").AddComponent<RegionsExpanded.MapScreenVisualRoot>();
+        TMP_Text Child(bool shown, string text = "")
+        {
+            var t = Text();
+            t.text = text;
+            t.transform.SetParent(root.transform);
+            t.gameObject.SetActive(shown);
+            return t;
+        }
+        root.title = Child(true);
+        root.maxDepth = Child(true);
+        Child(true, "Region: Factory");
+        foreach (int days in new[] { 1, 3, 5, 11, 21 }) root.pages.Add((Child(days == 1), Child(days == 1), days, 300));
+        var coordinator = root.gameObject.AddComponent<RegionsExpanded.MapScreenVisualCoordinator>();
+        string[] Texts() => root.GetComponentsInChildren<TMP_Text>(true).Select(t => t.text).ToArray();
+
+        coordinator.RefreshAll();
+        Assert.Contains("SELECT IN 3 DAYS", Texts());
+        Game.InRussian(() =>
+        {
+            coordinator.RefreshAll();
+            coordinator.RefreshMaxDepth();
+        });
+        Assert.Equal(new[] { "ВЫБОР КАРТЫ", "Макс. глубина: 300 м", "Region: Factory",
+            "ВЫБОР ЧЕРЕЗ 1 ДЕНЬ", "Depth 300 м", "ВЫБОР ЧЕРЕЗ 3 ДНЯ", "Depth 300 м", "ВЫБОР ЧЕРЕЗ 5 ДНЕЙ", "Depth 300 м",
+            "ВЫБОР ЧЕРЕЗ 11 ДНЕЙ", "Depth 300 м", "ВЫБОР ЧЕРЕЗ 21 ДЕНЬ", "Depth 300 м" }, Texts());
+        Object.Destroy(root.gameObject);
+    }
 }

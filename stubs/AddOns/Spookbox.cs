@@ -1,5 +1,7 @@
-// Stand-in for the Spöökbox add-on (another author's plugin): one of its settings in the game's menu.
+// Stand-in for the Spöökbox add-on (another author's plugin): one of its settings in the game's menu and
+// the lines of its music box's screen.
 using System.Runtime.CompilerServices;
+using UnityEngine;
 
 namespace Spookbox.Settings
 {
@@ -7,5 +9,25 @@ namespace Spookbox.Settings
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetDisplayName() => "[Spöökbox] Local volume";
+    }
+}
+
+namespace Spookbox.Entries
+{
+    public class VolumeEntry
+    {
+        public float volume = 0.4f;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public string GetString() => $"Volume {Mathf.RoundToInt(volume * 100f)}%";
+    }
+
+    public class TrackEntry
+    {
+        public string[] tracks = new string[0];
+        public int current;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public string GetString() => tracks.Length == 0 ? "No Tracks Found :[" : tracks[current];
     }
 }
