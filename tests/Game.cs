@@ -41,10 +41,12 @@ public static class Game
                 typeof(ArtifactIdFix.ArtifactIdFixPlugin).Assembly,
                 typeof(MonsterCount.MonsterCountPlugin).Assembly,
                 typeof(MirageFix.MirageFixPlugin).Assembly,
+                typeof(ModSync.ModSyncPlugin).Assembly,
                 typeof(WeeklyRecap.WeeklyRecapPlugin).Assembly,
                 typeof(QuietLogs.QuietLogsPlugin).Assembly,
                 typeof(ConnectFix.ConnectFixPlugin).Assembly,
-                typeof(Spookbox.Settings.LocalVolumeSetting).Assembly);
+                typeof(Spookbox.Settings.LocalVolumeSetting).Assembly,
+                typeof(MyceliumNetworking.MyceliumNetwork).Assembly);
             SceneManager.LoadScene("SurfaceScene");
             Engine.Frame();
             loaded.Set();

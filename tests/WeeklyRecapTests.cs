@@ -39,7 +39,7 @@ public class WeeklyRecapTests : GameTest
     {
         PlayerHandler.instance = new PlayerHandler();
         PhotonNetwork.LocalPlayer.NickName = "Alice";
-        PhotonNetwork.HostJoinRoom(room, true, Bob);
+        PhotonNetwork.HostJoinRoom(room, true, new[] { Bob });
         Engine.Run(5.1f);
     }
 

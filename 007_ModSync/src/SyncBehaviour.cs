@@ -12,6 +12,7 @@ using Zorro.Core;
 using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace ModSync;
+using Player = Photon.Realtime.Player;
 
 // One instance per client. Compares mod lists with whoever is host:
 //  a client checks its mods against the host's;
@@ -208,7 +209,7 @@ internal class SyncBehaviour : MonoBehaviourPunCallbacks
         if (hostTimeout != null) { StopCoroutine(hostTimeout); hostTimeout = null; }
 
         if (!(host.CustomProperties[PropertyKey] is string raw)) return;
-        List<ModEntry> theirs = ModListDiff.Parse(raw);
+        Dictionary<string, ModEntry> theirs = ModListDiff.Parse(raw);
         ModListDiff diff = ModListDiff.Compare(local, theirs);
 
         if (diff.IsEmpty)

@@ -47,14 +47,40 @@ namespace Photon.Pun
         public static PhotonView GetPhotonView(int viewID) =>
             Resources.FindObjectsOfTypeAll<PhotonView>().FirstOrDefault(v => v.ViewID == viewID);
 
-        /// <summary>The service's side: this client joins a room, as its master or not, with the other players given.</summary>
-        public static void HostJoinRoom(string name, bool asMaster, params Player[] others)
+        /// <summary>
+        /// The service's side: this client joins a room with the room's properties and the other players given; the
+        /// first other player is the master unless this client is.
+        /// </summary>
+        public static void HostJoinRoom(string name, bool asMaster, Player[] others = null, Hashtable roomProperties = null)
         {
+            others ??= new Player[0];
             CurrentRoom = new Room(name);
+            foreach (var property in roomProperties ?? new Hashtable()) CurrentRoom.CustomProperties[property.Key] = property.Value;
             CurrentRoom.Players[LocalPlayer.ActorNumber] = LocalPlayer;
             foreach (Player p in others) CurrentRoom.Players[p.ActorNumber] = p;
             CurrentRoom.MasterClientId = asMaster || others.Length == 0 ? LocalPlayer.ActorNumber : others[0].ActorNumber;
             Callbacks(c => c.OnJoinedRoom());
+        }
+
+        /// <summary>The service's side: another player enters this client's room.</summary>
+        public static void HostPlayerEnters(Player player)
+        {
+            CurrentRoom.Players[player.ActorNumber] = player;
+            Callbacks(c => c.OnPlayerEnteredRoom(player));
+        }
+
+        /// <summary>The service's side: another player leaves this client's room.</summary>
+        public static void HostPlayerLeaves(Player player)
+        {
+            CurrentRoom.Players.Remove(player.ActorNumber);
+            Callbacks(c => c.OnPlayerLeftRoom(player));
+        }
+
+        /// <summary>The service's side: the room gets a new master.</summary>
+        public static void HostSwitchMaster(Player master)
+        {
+            CurrentRoom.MasterClientId = master.ActorNumber;
+            Callbacks(c => c.OnMasterClientSwitched(master));
         }
 
         /// <summary>The service's side: this client leaves its room.</summary>
@@ -105,6 +131,14 @@ namespace Photon.Realtime
         public bool IsLocal { get; internal set; }
         public bool IsMasterClient => Pun.PhotonNetwork.MasterClient == this;
         public Hashtable CustomProperties { get; } = new Hashtable();
+
+        /// <summary>Sets the properties; the service's echo calls OnPlayerPropertiesUpdate on every client.</summary>
+        public bool SetCustomProperties(Hashtable propertiesToSet)
+        {
+            foreach (var property in propertiesToSet) CustomProperties[property.Key] = property.Value;
+            Pun.PhotonNetwork.Callbacks(c => c.OnPlayerPropertiesUpdate(this, propertiesToSet));
+            return true;
+        }
     }
 
     public class Room
@@ -117,6 +151,14 @@ namespace Photon.Realtime
         internal int MasterClientId { get; set; }
 
         public Player GetPlayer(int id) => Players.TryGetValue(id, out Player p) ? p : null;
+
+        /// <summary>Sets the properties; the service's echo calls OnRoomPropertiesUpdate on every client.</summary>
+        public bool SetCustomProperties(Hashtable propertiesToSet)
+        {
+            foreach (var property in propertiesToSet) CustomProperties[property.Key] = property.Value;
+            Pun.PhotonNetwork.Callbacks(c => c.OnRoomPropertiesUpdate(propertiesToSet));
+            return true;
+        }
     }
 }
 

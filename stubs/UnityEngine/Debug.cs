@@ -16,8 +16,13 @@ namespace UnityEngine
             Application.RaiseLog(message?.ToString() ?? "Null", Environment.StackTrace, type);
     }
 
+    public enum SystemLanguage { Belarusian = 2, English = 10, Russian = 30, Ukrainian = 38, Unknown = 42 }
+
     public static class Application
     {
+        /// <summary>The player's system language; the host (a test or the example) sets it.</summary>
+        public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
+
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
         public static event LogCallback logMessageReceived;
