@@ -11,6 +11,7 @@ Paths.SetRoot(root);
 File.Delete(Path.Combine(root, "LogOutput.log"));
 
 Chainloader.Start(
+    typeof(DirectorMode.DirectorPlugin).Assembly,
     typeof(RussianFix.RussianFixPlugin).Assembly,
     typeof(VideoProgress.VideoProgressPlugin).Assembly,
     typeof(ArtifactIdFix.ArtifactIdFixPlugin).Assembly,

@@ -2,6 +2,7 @@ using System.IO;
 using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Tests;
@@ -21,6 +22,7 @@ public class ConnectFixTests : GameTest
     public void RoomObjectsTakeViewIdsFrom500()
     {
         Assert.Contains("ConnectFix 1.0.0 has loaded! Room objects get view IDs from 500", File.ReadAllText(Game.LogPath));
+        SceneManager.LoadScene("Level");
         SetLastUsed(0);
         Assert.Equal(500, PhotonNetwork.AllocateViewID(0));
         Assert.Equal(501, PhotonNetwork.AllocateViewID(0));

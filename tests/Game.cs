@@ -36,6 +36,7 @@ public static class Game
         var main = new Thread(() =>
         {
             Chainloader.Start(
+                typeof(DirectorMode.DirectorPlugin).Assembly,
                 typeof(RussianFix.RussianFixPlugin).Assembly,
                 typeof(VideoProgress.VideoProgressPlugin).Assembly,
                 typeof(ArtifactIdFix.ArtifactIdFixPlugin).Assembly,
@@ -92,7 +93,8 @@ public static class Game
         new Harmony(guid).UnpatchAll(guid);
         var old = Chainloader.PluginInfos[guid].Instance;
         GameObject manager = old.gameObject;
-        UnityEngine.Object.Destroy(old);
+        foreach (var part in manager.GetComponentsInChildren<MonoBehaviour>(true))
+            if (part.gameObject == manager && part.GetType().Assembly == old.GetType().Assembly) UnityEngine.Object.Destroy(part);
         // The old process's handlers end with it.
         var sceneLoaded = typeof(SceneManager).GetField("sceneLoaded", BindingFlags.Static | BindingFlags.NonPublic);
         var handlers = (Delegate)sceneLoaded.GetValue(null);
@@ -129,6 +131,14 @@ public static class Game
         UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale = UnityEngine.Localization.Locale.CreateLocale("ru");
         try { action(); }
         finally { UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale = null; }
+    }
+
+    /// <summary>This client leaves its room, and the player closes what dialogs the room left open.</summary>
+    public static void LeaveRoom()
+    {
+        Photon.Pun.PhotonNetwork.HostLeaveRoom();
+        while (Modal.Instance.Open) Modal.Instance.Choose(0);
+        Engine.Frame();
     }
 
     public static string ConfigFile(string guid) => Path.Combine(Paths.ConfigPath, guid + ".cfg");

@@ -89,7 +89,7 @@ public class WeeklyRecapTests : GameTest
         Assert.Contains("WEEK 3 RECAP\n" + body, Game.LogSince(mark));
         Assert.Contains("WEEK 3 RECAP\n" + body, File.ReadAllText(Path.Combine(Game.Root, "WeeklyRecaps.txt")));
         Modal.Instance.Choose(0);
-        PhotonNetwork.HostLeaveRoom();
+        Game.LeaveRoom();
     }
 
     [Fact]
@@ -118,6 +118,6 @@ public class WeeklyRecapTests : GameTest
         Engine.Run(4.1f);
         Assert.Equal("Videos: 0, views: 0\nNobody died this week", Modal.Instance.BodyText.text);
         Modal.Instance.Choose(0);
-        PhotonNetwork.HostLeaveRoom();
+        Game.LeaveRoom();
     }
 }

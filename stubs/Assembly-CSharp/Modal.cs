@@ -8,6 +8,12 @@ using Zorro.Core;
 
 namespace Zorro.Core
 {
+    /// <summary>The game's singletons that live on a scene object.</summary>
+    public class Singleton<T> : MonoBehaviour where T : Singleton<T>
+    {
+        public static T Instance => FindObjectOfType<T>();
+    }
+
     /// <summary>The game's singletons made from a resource the first time they are asked for.</summary>
     public class RetrievableResourceSingleton<T> : MonoBehaviour where T : RetrievableResourceSingleton<T>
     {

@@ -1,5 +1,9 @@
-// Stand-in for the game's own classes: the day's monster budgets and views, and the spawner of a level.
+// Stand-in for the game's own classes: the day's monster budgets and views, the level with its patrol points
+// and spawner, and the monsters.
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
+using DefaultNamespace;
 using UnityEngine;
 
 public static class BigNumbers
@@ -28,5 +32,77 @@ public class RoundSpawner : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
+    }
+}
+
+namespace DefaultNamespace
+{
+    /// <summary>What a monster costs of the day's budget.</summary>
+    public interface IBudgetCost
+    {
+        int Cost { get; }
+    }
+
+    /// <summary>A monster that patrols only the level's patrol groups it names.</summary>
+    public interface IHasPatrolGroup
+    {
+        List<string> GetGroup();
+    }
+}
+
+public class BudgetCost : MonoBehaviour, IBudgetCost
+{
+    public int budgetCost = 1;
+
+    public int Cost => budgetCost;
+}
+
+public class Level : MonoBehaviour
+{
+    public static Level currentLevel;
+
+    /// <summary>The level's patrol points by group; the game (a test or the example) fills it.</summary>
+    public Dictionary<string, List<PatrolPoint>> patrolGroups = new Dictionary<string, List<PatrolPoint>>();
+
+    private void Awake() => currentLevel = this;
+
+    public List<PatrolPoint> GetPointsInGroups(List<string> groups) =>
+        patrolGroups.Where(g => groups.Contains(g.Key)).SelectMany(g => g.Value).Where(p => p != null).ToList();
+}
+
+public class PatrolPoint : MonoBehaviour
+{
+}
+
+public class Bot : MonoBehaviour, IHasPatrolGroup
+{
+    public bool aggro;
+    public Player targetPlayer;
+    public Vector3 searchPoint;
+    public bool hasSearchPoint;
+    public float hasBeenSearchingFor;
+    public List<string> patrolGroups = new List<string>();
+
+    public List<string> GetGroup() => patrolGroups;
+
+    private void Update() => hasBeenSearchingFor += Time.deltaTime;
+}
+
+/// <summary>A group of monsters: when it starts it spawns its members.</summary>
+public class MonsterGroupClose : MonoBehaviour
+{
+    public GameObject monster;
+    public int count;
+    public List<Bot> spanwedMonsters = new List<Bot>();
+
+    private void Start()
+    {
+        spanwedMonsters = new List<Bot>();
+        for (int i = 0; i < count; i++)
+        {
+            GameObject member = Instantiate(monster, transform.position, Quaternion.identity);
+            member.SetActive(true);
+            spanwedMonsters.Add(member.GetComponentInChildren<Bot>());
+        }
     }
 }

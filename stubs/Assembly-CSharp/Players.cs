@@ -1,11 +1,18 @@
-// Stand-in for the game's own classes: the players, the list the game keeps of them and the lobby's state.
+// Stand-in for the game's own classes: the players, the list the game keeps of them, the lobby's state and
+// what a dead player sees.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
+using TMPro;
 using UnityEngine;
 
 public class Player : MonoBehaviour
 {
+    /// <summary>This client's own player, and the one its camera follows; the game sets them.</summary>
+    public static Player localPlayer;
+    public static Player observedPlayer;
+
     public bool ai;
     public PlayerData data = new PlayerData();
     public PlayerRefs refs = new PlayerRefs();
@@ -20,6 +27,8 @@ public class Player : MonoBehaviour
     {
         public PhotonView view;
     }
+
+    public Vector3 Center() => transform.position + Vector3.up;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPCA_PlayerDie() => data.dead = true;
@@ -47,6 +56,31 @@ public class PlayerHandler
     public static PlayerHandler instance;
 
     public List<Player> players = new List<Player>();
+
+    /// <summary>The stand-in's own rule: a living player sees every point within 15 m of its centre.</summary>
+    public bool CanAnAlivePlayerSeePoint(Vector3 point, out Player seenBy)
+    {
+        seenBy = players.FirstOrDefault(p => p != null && !p.data.dead && Vector3.Distance(p.Center(), point) <= 15f);
+        return seenBy != null;
+    }
+}
+
+public static class Spectate
+{
+    /// <summary>True while this dead client watches another player; the game sets it.</summary>
+    public static bool spectating;
+}
+
+public class EscapeMenu : Zorro.Core.Singleton<EscapeMenu>
+{
+    public bool Open;
+}
+
+public class HelmetText : MonoBehaviour
+{
+    public static HelmetText Instance => FindObjectOfType<HelmetText>();
+
+    public TextMeshProUGUI m_TextObject;
 }
 
 public static class PhotonGameLobbyHandler

@@ -21,6 +21,15 @@ namespace Photon.Pun
         public static Player LocalPlayer { get; private set; } = new Player(1, "Player") { IsLocal = true };
         public static Player MasterClient => CurrentRoom?.GetPlayer(CurrentRoom.MasterClientId);
         public static bool IsMasterClient => InRoom && MasterClient == LocalPlayer;
+        public static LoadBalancingClient NetworkingClient { get; } = new LoadBalancingClient();
+
+        /// <summary>The events this client raised for others, in order; the service's side reads them.</summary>
+        public static readonly List<(byte code, object content, RaiseEventOptions options)> SentEvents =
+            new List<(byte, object, RaiseEventOptions)>();
+
+        /// <summary>The game's network prefabs by name, as its resources hold them; the game (a test or the example) fills it.</summary>
+        public static readonly Dictionary<string, GameObject> Prefabs = new Dictionary<string, GameObject>();
+
         public static Player[] PlayerListOthers => CurrentRoom?.Players.Values.Where(p => !p.IsLocal).ToArray() ?? new Player[0];
 
         /// <summary>
@@ -43,6 +52,25 @@ namespace Photon.Pun
             }
             throw new Exception($"AllocateViewID() failed: no free view ID for owner {ownerId}");
         }
+
+        public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
+        {
+            SentEvents.Add((eventCode, eventContent, raiseEventOptions));
+            return true;
+        }
+
+        /// <summary>A copy of the loaded prefab of that name, made active at the position.</summary>
+        public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation)
+        {
+            GameObject copy = UnityEngine.Object.Instantiate(Prefabs[prefabName], position, rotation);
+            copy.name = prefabName;
+            copy.SetActive(true);
+            return copy;
+        }
+
+        /// <summary>The service's side: an event from another player reaches this client.</summary>
+        public static void HostReceiveEvent(byte code, object content, int sender) =>
+            NetworkingClient.OnEvent(new EventData { Code = code, CustomData = content, Sender = sender });
 
         public static PhotonView GetPhotonView(int viewID) =>
             Resources.FindObjectsOfTypeAll<PhotonView>().FirstOrDefault(v => v.ViewID == viewID);
@@ -141,6 +169,21 @@ namespace Photon.Realtime
         }
     }
 
+    public class LoadBalancingClient
+    {
+        public event Action<EventData> EventReceived;
+
+        internal void OnEvent(EventData data) => EventReceived?.Invoke(data);
+    }
+
+    public enum ReceiverGroup { Others, All, MasterClient }
+
+    public class RaiseEventOptions
+    {
+        public ReceiverGroup Receivers;
+        public int[] TargetActors;
+    }
+
     public class Room
     {
         internal Room(string name) => Name = name;
@@ -164,6 +207,19 @@ namespace Photon.Realtime
 
 namespace ExitGames.Client.Photon
 {
+    public class EventData
+    {
+        public byte Code;
+        public object CustomData;
+        public int Sender;
+    }
+
+    public struct SendOptions
+    {
+        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
+        public bool Reliability;
+    }
+
     /// <summary>The service's property table: a missing key reads as null.</summary>
     public class Hashtable : Dictionary<object, object>
     {

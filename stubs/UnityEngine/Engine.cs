@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's player loop: frames, time and coroutines. Engine is the host's side:
+// Stand-in for the Unity engine's player loop: frames, time, coroutines and the frame's key presses. Engine is the host's side:
 // the example and the tests call it to run frames, as the game's engine does.
 using System;
 using System.Collections;
@@ -15,9 +15,6 @@ namespace UnityEngine
 
         /// <summary>The engine's main thread: the one that loaded the plugins and runs the frames.</summary>
         public static int MainThreadId { get; set; } = Thread.CurrentThread.ManagedThreadId;
-
-        /// <summary>Called after each frame's Update calls; the game uses it for its own per-frame work.</summary>
-        public static event Action FrameEnded;
 
         /// <summary>Runs one frame of the given length.</summary>
         public static void Frame(float seconds = 1f / 60f)
@@ -41,7 +38,7 @@ namespace UnityEngine
                 if (!c.stopped && c.Due()) Step(c);
             }
             coroutines.RemoveAll(c => c.stopped);
-            FrameEnded?.Invoke();
+            InputSystem.Keyboard.current.EndFrame();
         }
 
         /// <summary>Runs frames until the given game time has passed.</summary>

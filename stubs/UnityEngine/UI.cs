@@ -21,8 +21,34 @@ namespace UnityEngine
     }
 }
 
+namespace UnityEngine
+{
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
+    public class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; }
+        public int sortingOrder { get; set; }
+
+        private void Awake() => gameObject.UseRectTransform();
+    }
+}
+
 namespace UnityEngine.UI
 {
+    public class CanvasScaler : Behaviour
+    {
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+
+        public ScaleMode uiScaleMode { get; set; }
+        public Vector2 referenceResolution { get; set; }
+        public float matchWidthOrHeight { get; set; }
+    }
+
+    public class Image : Graphic
+    {
+    }
+
     /// <summary>A UI element: the engine gives its object a RectTransform.</summary>
     public class Graphic : Behaviour
     {

@@ -186,7 +186,7 @@ internal class DirectorHost : MonoBehaviour
             // at floor level.
             bool reachable = weighted >= DirectorPlugin.MinDistance.Value && weighted <= fallback &&
                              !PlayerHandler.instance.CanAnAlivePlayerSeePoint(p.transform.position + Vector3.up, out _);
-            return (weighted, reachable);
+            return (weighted, !reachable);
         }).ToList(), DirectorPlugin.MinDistance.Value, DirectorPlugin.MaxDistance.Value, fallback);
 
         if (chosen < 0)
