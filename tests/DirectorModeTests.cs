@@ -152,7 +152,7 @@ public class DirectorModeTests : GameTest
         });
         players["Bob"].RPCA_PlayerDie();
         Engine.Frame();
-        Assert.Empty(Resources.FindObjectsOfTypeAll<Canvas>().Where(c => c.name == "DirectorPanel" && c.gameObject.activeSelf));
+        Assert.False(Resources.FindObjectsOfTypeAll<Canvas>().Single(c => c.name == "DirectorPanel").gameObject.activeSelf);
         Game.LeaveRoom();
         Spectate.spectating = false;
     }
