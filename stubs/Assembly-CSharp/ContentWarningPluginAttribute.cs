@@ -6,12 +6,5 @@ public class ContentWarningPluginAttribute : Attribute
 {
     public ContentWarningPluginAttribute(string id, string version, bool vanillaCompatible)
     {
-        Id = id;
-        Version = version;
-        VanillaCompatible = vanillaCompatible;
     }
-
-    public string Id { get; }
-    public string Version { get; }
-    public bool VanillaCompatible { get; }
 }

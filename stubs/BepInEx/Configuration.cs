@@ -66,20 +66,17 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue,
-            ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, ConfigDescription description)
         {
             ConfigFile = configFile;
             Definition = definition;
             SettingType = settingType;
-            DefaultValue = defaultValue;
             Description = description ?? new ConfigDescription("");
         }
 
         public ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
         public Type SettingType { get; }
-        public object DefaultValue { get; }
         public ConfigDescription Description { get; }
         public abstract object BoxedValue { get; set; }
 
@@ -95,7 +92,7 @@ namespace BepInEx.Configuration
         private T value;
 
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(configFile, definition, typeof(T), defaultValue, description) => value = (T)ClampValue(defaultValue);
+            : base(configFile, definition, typeof(T), description) => value = (T)ClampValue(defaultValue);
 
         public T Value
         {

@@ -28,8 +28,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID) => this.DependencyGUID = DependencyGUID;
-        public string DependencyGUID { get; }
+        public BepInDependency(string DependencyGUID)
+        {
+        }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

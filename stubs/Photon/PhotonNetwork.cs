@@ -176,7 +176,7 @@ namespace Photon.Realtime
         internal void OnEvent(EventData data) => EventReceived?.Invoke(data);
     }
 
-    public enum ReceiverGroup { Others, All, MasterClient }
+    public enum ReceiverGroup { MasterClient }
 
     public class RaiseEventOptions
     {
@@ -216,8 +216,7 @@ namespace ExitGames.Client.Photon
 
     public struct SendOptions
     {
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public bool Reliability;
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 
     /// <summary>The service's property table: a missing key reads as null.</summary>

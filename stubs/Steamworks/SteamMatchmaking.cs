@@ -31,9 +31,6 @@ namespace Steamworks
         k_EChatRoomEnterResponseSuccess = 1,
         k_EChatRoomEnterResponseDoesntExist = 2,
         k_EChatRoomEnterResponseNotAllowed = 3,
-        k_EChatRoomEnterResponseFull = 4,
-        k_EChatRoomEnterResponseError = 5,
-        k_EChatRoomEnterResponseBanned = 6,
     }
 
     public struct LobbyEnter_t

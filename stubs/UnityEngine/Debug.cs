@@ -9,14 +9,13 @@ namespace UnityEngine
     {
         public static void Log(object message) => Send(message, LogType.Log);
         public static void LogWarning(object message) => Send(message, LogType.Warning);
-        public static void LogError(object message) => Send(message, LogType.Error);
         public static void LogException(Exception exception) => Send(exception, LogType.Exception);
 
         private static void Send(object message, LogType type) =>
             Application.RaiseLog(message?.ToString() ?? "Null", Environment.StackTrace, type);
     }
 
-    public enum SystemLanguage { Belarusian = 2, English = 10, Russian = 30, Ukrainian = 38, Unknown = 42 }
+    public enum SystemLanguage { Belarusian = 2, English = 10, Russian = 30, Ukrainian = 38 }
 
     public static class Application
     {

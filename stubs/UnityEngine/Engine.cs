@@ -56,8 +56,7 @@ namespace UnityEngine
                 if (m == null) continue;
                 try
                 {
-                    object result = m.Invoke(component, null);
-                    if (result is IEnumerator routine) Start((MonoBehaviour)component, routine);
+                    m.Invoke(component, null);
                 }
                 catch (TargetInvocationException e)
                 {
@@ -122,9 +121,7 @@ namespace UnityEngine
         internal bool Due() => (realtime ? Time.realtimeSinceStartup : Time.time) >= until - 1e-4f;
     }
 
-    public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float seconds;
         public WaitForSeconds(float seconds) => this.seconds = seconds;

@@ -53,14 +53,11 @@ namespace UnityEngine
         public static Object[] FindObjectsOfType(Type type) =>
             Live.OfType<Component>().Where(c => type.IsInstanceOfType(c) && c.gameObject.activeInHierarchy).ToArray<Object>();
 
-        public static T Instantiate<T>(T original) where T : Object =>
-            (T)(object)((GameObject)(object)original).Clone(null);
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            T copy = Instantiate(original);
-            ((GameObject)(object)copy).transform.position = position;
-            return copy;
+            GameObject copy = ((GameObject)(object)original).Clone(null);
+            copy.transform.position = position;
+            return (T)(object)copy;
         }
     }
 
@@ -69,8 +66,6 @@ namespace UnityEngine
         internal List<Component> components = new List<Component>();
         internal bool keptOnLoad;
         private bool active = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components)
         {
@@ -114,8 +109,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
 
         public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
 
@@ -192,9 +185,6 @@ namespace UnityEngine
         public Transform parent { get; internal set; }
         public Vector3 position { get; set; }
         public Transform root => parent == null ? this : parent.root;
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
