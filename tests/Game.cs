@@ -26,7 +26,7 @@ public abstract class GameTest
 /// </summary>
 public static class Game
 {
-    public static readonly string Root = Path.Combine(Path.GetTempPath(), "plugin-tests-" + Environment.ProcessId, "BepInEx");
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "plugin-tests-" + Guid.NewGuid().ToString("N"), "BepInEx");
     private static readonly BlockingCollection<Action> work = new();
 
     static Game()
