@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using BepInEx.Logging;
 
 namespace BepInEx.Configuration
 {
@@ -66,6 +67,8 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
+        private static readonly ManualLogSource Loader = new ManualLogSource("BepInEx");
+
         protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, ConfigDescription description)
         {
             ConfigFile = configFile;
@@ -82,7 +85,18 @@ namespace BepInEx.Configuration
 
         public string GetSerializedValue() => ConfigFile.Serialize(BoxedValue);
 
-        public void SetSerializedValue(string value) => BoxedValue = ConfigFile.Deserialize(value, SettingType);
+        /// <summary>A value that can't be converted is logged and ignored; the entry keeps the value it had.</summary>
+        public void SetSerializedValue(string value)
+        {
+            object parsed;
+            try { parsed = ConfigFile.Deserialize(value, SettingType); }
+            catch (Exception e)
+            {
+                Loader.LogWarning($"Config value of setting \"{Definition.Section}.{Definition.Key}\" could not be parsed and will be ignored. Reason: {e.Message}; Value: {value}");
+                return;
+            }
+            BoxedValue = parsed;
+        }
 
         protected object ClampValue(object value) => Description.AcceptableValues?.Clamp(value) ?? value;
     }
