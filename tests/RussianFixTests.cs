@@ -81,10 +81,13 @@ public class RussianFixTests : GameTest
     [Fact]
     public void SettingNamesOfOtherAddOns()
     {
-        Assert.Contains("[Info: RussianFix] Translating 1 modded setting names", File.ReadAllText(Game.LogPath));
+        Assert.Contains("[Info: RussianFix] Translating 2 modded setting names", File.ReadAllText(Game.LogPath));
         var setting = new Spookbox.Settings.LocalVolumeSetting();
         Assert.Equal("[Spöökbox] Local volume", setting.GetDisplayName());
         Game.InRussian(() => Assert.Equal("[Spöökbox] Громкость у себя", setting.GetDisplayName()));
+        // A setting whose name comes from its abstract base class.
+        IExposedSetting price = new Spookbox.Settings.PriceSetting();
+        Game.InRussian(() => Assert.Equal("[Spöökbox] Цена (хост)", price.GetDisplayName()));
     }
 
     [Fact]

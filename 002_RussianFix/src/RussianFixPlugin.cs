@@ -164,7 +164,7 @@ namespace RussianFix
                 if (asm == exposedAssembly || asm.IsDynamic) continue;
                 foreach (Type type in AccessTools.GetTypesFromAssembly(asm))
                 {
-                    if (type.IsAbstract || !typeof(IExposedSetting).IsAssignableFrom(type)) continue;
+                    if (!typeof(IExposedSetting).IsAssignableFrom(type)) continue;
                     // Only a GetDisplayName with no parameters, declared on that exact type, is
                     // patched. An inherited one is patched once, on the class that declares it.
                     var method = AccessTools.DeclaredMethod(type, "GetDisplayName", Type.EmptyTypes);

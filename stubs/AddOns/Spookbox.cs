@@ -1,4 +1,4 @@
-// Stand-in for the Spöökbox add-on (another author's plugin): one of its settings in the game's menu and
+// Stand-in for the Spöökbox add-on (another author's plugin): two of its settings in the game's menu and
 // the lines of its music box's screen.
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -9,6 +9,19 @@ namespace Spookbox.Settings
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetDisplayName() => "[Spöökbox] Local volume";
+    }
+
+    public abstract class HostSetting : IExposedSetting
+    {
+        protected abstract string Name { get; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public string GetDisplayName() => $"[Spöökbox] {Name} (Host)";
+    }
+
+    public class PriceSetting : HostSetting
+    {
+        protected override string Name => "Price";
     }
 }
 
