@@ -82,6 +82,17 @@ public class VideoProgressTests : GameTest
         Engine.Run(0.3f);
         Assert.Null(Label(screen.transform));
         Assert.Equal(0, Tracked("Extracting", machine) + Tracked("labels", machine));
+
+        // A machine whose UI never gave it a label is dropped too once it stops.
+        var bare = new GameObject("Bare machine").AddComponent<ExtractVideoMachine>();
+        bare.m_loadingStateUI = new GameObject("Loading");
+        bare.ExtractVideo(handle);
+        Engine.Run(0.3f);
+        bare.AlreadyExtracting = false;
+        Engine.Run(0.3f);
+        Assert.Equal(0, Tracked("Extracting", bare));
+        UnityEngine.Object.Destroy(bare.gameObject);
+        UnityEngine.Object.Destroy(bare.m_loadingStateUI);
         UnityEngine.Object.Destroy(screen);
         UnityEngine.Object.Destroy(chunks.gameObject);
     }

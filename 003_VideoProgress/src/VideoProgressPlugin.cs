@@ -54,7 +54,11 @@ public class VideoProgressPlugin : BaseUnityPlugin
         foreach (var entry in Extracting.ToList())
         {
             var machine = entry.Key;
-            if (machine == null || !machine.AlreadyExtracting) continue;
+            if (machine == null || !machine.AlreadyExtracting)
+            {
+                Extracting.Remove(machine);
+                continue;
+            }
             var label = GetLabel(machine);
             if (label == null) continue;
 
