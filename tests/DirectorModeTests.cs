@@ -177,6 +177,7 @@ public class DirectorModeTests : GameTest
         Assert.Equal("Zombe released 25 m from Cara", Ask(Eve, "Zombe", cara));
         Assert.InRange((float)LastStatus(6)[0], 26.9f, 27.1f);
         Assert.Equal("Jello released 40 m from Cara", Ask(Eve, "Jello", cara));
+        Engine.Frame(); // a frame later, so the wait is not window + now - now, which float rounding may push past 180
         Assert.Equal("Too soon, wait 180 s", Ask(Eve, "Zombe", cara));
         Game.Set(Guid, "Host", "StartPoints", start);
 
