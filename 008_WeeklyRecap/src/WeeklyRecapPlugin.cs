@@ -55,7 +55,7 @@ public class WeeklyRecapPlugin : BaseUnityPlugin
 		Instance = this;
 		new Harmony("IxreRel.WeeklyRecap").PatchAll();
 		SceneManager.sceneLoaded += OnSceneLoaded;
-		Logger.LogInfo((object)"WeeklyRecap 1.0.1 has loaded!");
+		Logger.LogInfo("WeeklyRecap 1.0.1 has loaded!");
 	}
 
 	private void Update()
@@ -75,7 +75,7 @@ public class WeeklyRecapPlugin : BaseUnityPlugin
 					Week = new WeekStats();
 					pendingRecap = null;
 				}
-				if (!(PlayerHandler.instance == null))
+				if (PlayerHandler.instance != null)
 				{
 					foreach (Player player in PlayerHandler.instance.players)
 					{
@@ -93,23 +93,20 @@ public class WeeklyRecapPlugin : BaseUnityPlugin
 	{
 		if (scene.name == "SurfaceScene" && pendingRecap.HasValue)
 		{
-			var value = pendingRecap.Value;
-			int item = value.Week;
-			bool item2 = value.Reached;
-			var item3 = value.Stats;
+			var (week, reached, stats) = pendingRecap.Value;
 			pendingRecap = null;
-			StartCoroutine(ShowAfter(4f, item, item2, item3));
+			StartCoroutine(ShowAfter(4f, week, reached, stats));
 		}
 	}
 
 	internal static void CountDeath(string name)
 	{
-		float unscaledTime = Time.unscaledTime;
+		float now = Time.unscaledTime;
 		// Deaths for the same name within 2 seconds count once, so repeated die RPCs for one death
 		// do not inflate the tally.
-		if (!lastDeath.TryGetValue(name, out var value) || !(unscaledTime - value < 2f))
+		if (!lastDeath.TryGetValue(name, out var last) || !(now - last < 2f))
 		{
-			lastDeath[name] = unscaledTime;
+			lastDeath[name] = now;
 			Week.AddDeath(name);
 		}
 	}
@@ -118,24 +115,24 @@ public class WeeklyRecapPlugin : BaseUnityPlugin
 	{
 		// The Photon nickname is preferred; the Unity object name is the fallback, so the same
 		// person may be keyed under two names if the nickname is unavailable at times.
-		string text = player.refs?.view?.Owner?.NickName;
-		if (string.IsNullOrEmpty(text))
+		string nickName = player.refs?.view?.Owner?.NickName;
+		if (string.IsNullOrEmpty(nickName))
 		{
-			return ((UnityEngine.Object)player).name;
+			return player.name;
 		}
-		return text;
+		return nickName;
 	}
 
 	internal static string NameOfActor(int actorNumber)
 	{
-		string text = PhotonNetwork.CurrentRoom?.GetPlayer(actorNumber)?.NickName;
-		if (string.IsNullOrEmpty(text))
+		string nickName = PhotonNetwork.CurrentRoom?.GetPlayer(actorNumber)?.NickName;
+		if (string.IsNullOrEmpty(nickName))
 		{
 			// The fallback label follows the current language, so one actor can appear under
 			// different keys if the language changes mid-week.
-			return (IsRussian ? $"Игрок {actorNumber}" : $"Player {actorNumber}");
+			return IsRussian ? $"Игрок {actorNumber}" : $"Player {actorNumber}";
 		}
-		return text;
+		return nickName;
 	}
 
 	/// <summary>
@@ -162,12 +159,12 @@ public class WeeklyRecapPlugin : BaseUnityPlugin
 	private IEnumerator ShowAfter(float seconds, int week, bool reached, WeekStats stats)
 	{
 		yield return new WaitForSecondsRealtime(seconds);
-		bool num = IsRussian;
-		string text = stats.BuildTitle(week, reached, num);
-		string text2 = stats.BuildBody(num, BigNumbers.ViewsToString);
-		Logger.LogInfo((object)(text + "\n" + text2));
-		SaveToHistory(text, text2);
-		Modal.Show(text, text2, new ModalOption[1]
+		bool russian = IsRussian;
+		string title = stats.BuildTitle(week, reached, russian);
+		string body = stats.BuildBody(russian, BigNumbers.ViewsToString);
+		Logger.LogInfo(title + "\n" + body);
+		SaveToHistory(title, body);
+		Modal.Show(title, body, new ModalOption[]
 		{
 			new ModalOption(LocalizationKeys.GetLocalizedString(LocalizationKeys.Keys.OkButton), null)
 		}, null);
@@ -182,7 +179,7 @@ public class WeeklyRecapPlugin : BaseUnityPlugin
 		}
 		catch (Exception ex)
 		{
-			Logger.LogWarning((object)("Can't save the recap to WeeklyRecaps.txt: " + ex.Message));
+			Logger.LogWarning("Can't save the recap to WeeklyRecaps.txt: " + ex.Message);
 		}
 	}
 }
@@ -233,42 +230,42 @@ internal static class WeekPatches
 		{
 			VideoHandle handle = new VideoHandle(new Guid(videoHandleData));
 			int currentDay = GameAPI.CurrentDay;
-			int scoreToViews = BigNumbers.GetScoreToViews(score, currentDay);
-			List<(string, float)> list = new List<(string, float)>();
+			int views = BigNumbers.GetScoreToViews(score, currentDay);
+			List<(string, float)> clips = new List<(string, float)>();
 			if (RecordingsHandler.TryGetRecording(handle, out var recording))
 			{
 				// Handles whose first four bytes read as int.MaxValue are credited to one shared
 				// operator label instead of per-clip owners; the label follows the current
 				// language.
-				bool flag = BitConverter.ToInt32(handle.id.ToByteArray(), 0) == int.MaxValue;
-				foreach (Clip allClip in recording.GetAllClips())
+				bool foundCamera = BitConverter.ToInt32(handle.id.ToByteArray(), 0) == int.MaxValue;
+				foreach (Clip clip in recording.GetAllClips())
 				{
-					if (!allClip.Valid)
+					if (!clip.Valid)
 					{
 						continue;
 					}
 					ContentBuffer contentBuffer = default(ContentBuffer);
-					if (!allClip.TryGetContentBuffer(ref contentBuffer))
+					if (!clip.TryGetContentBuffer(ref contentBuffer))
 					{
 						continue;
 					}
-					string text = (flag ? (WeeklyRecapPlugin.IsRussian ? "найденная камера" : "found camera") : WeeklyRecapPlugin.NameOfActor(allClip.ownerID));
-					list.Add((text, contentBuffer.GetScore()));
+					string operatorName = foundCamera ? (WeeklyRecapPlugin.IsRussian ? "найденная камера" : "found camera") : WeeklyRecapPlugin.NameOfActor(clip.ownerID);
+					clips.Add((operatorName, contentBuffer.GetScore()));
 					foreach (ContentBuffer.BufferedContent item in contentBuffer.buffer)
 					{
 						string eventName = item.frame.contentEvent?.GetName();
 						if (eventName != null)
 						{
-							WeeklyRecapPlugin.Week.AddMoment(text, eventName, item.score, BigNumbers.GetScoreToViews(item.score, currentDay));
+							WeeklyRecapPlugin.Week.AddMoment(operatorName, eventName, item.score, BigNumbers.GetScoreToViews(item.score, currentDay));
 						}
 					}
 				}
 			}
-			WeeklyRecapPlugin.Week.AddVideo(scoreToViews, list);
+			WeeklyRecapPlugin.Week.AddVideo(views, clips);
 		}
 		catch (Exception ex)
 		{
-			WeeklyRecapPlugin.Logger.LogError((object)("Failed to count the uploaded video: " + ex));
+			WeeklyRecapPlugin.Logger.LogError("Failed to count the uploaded video: " + ex);
 		}
 	}
 
@@ -327,7 +324,7 @@ internal class WeekStats
 			{
 				// A week counts as empty only with no videos and no deaths, revives or damage;
 				// players merely seen do not make it non-empty.
-				return players.Values.All((PlayerStats p) => p.Deaths == 0 && p.Revives == 0 && p.Damage <= 0f);
+				return players.Values.All(p => p.Deaths == 0 && p.Revives == 0 && p.Damage <= 0f);
 			}
 			return false;
 		}
@@ -335,15 +332,11 @@ internal class WeekStats
 
 	public PlayerStats Player(string name)
 	{
-		if (!players.TryGetValue(name, out var value))
+		if (!players.TryGetValue(name, out var stats))
 		{
-			Dictionary<string, PlayerStats> dictionary = players;
-			string key = name;
-			PlayerStats playerStats = new PlayerStats();
-			playerStats.Name = name;
-			value = (dictionary[key] = playerStats);
+			stats = players[name] = new PlayerStats { Name = name };
 		}
-		return value;
+		return stats;
 	}
 
 	public void SeePlayer(string name)
@@ -375,18 +368,18 @@ internal class WeekStats
 		TotalViews += Math.Max(0, views);
 		// Negative clip scores are clamped to zero here and below so they cannot shrink the total
 		// or produce negative shares.
-		float num = clips.Sum(((string Operator, float Score) c) => Math.Max(0f, c.Score));
+		float totalScore = clips.Sum(c => Math.Max(0f, c.Score));
 		foreach (var (op, score) in clips)
 		{
-			PlayerStats playerStats = Player(op);
-			float num2 = Math.Max(0f, score);
-			playerStats.FilmedScore += num2;
-			if (num > 0f)
+			PlayerStats stats = Player(op);
+			float clipScore = Math.Max(0f, score);
+			stats.FilmedScore += clipScore;
+			if (totalScore > 0f)
 			{
 				// Views are split by each operator's share of the clamped clip score, e.g. 1000
 				// views with scores 3 and 1 give 750 and 250. Rounding means the shares need not
 				// sum to the video's views, and with a zero total nobody gets views.
-				playerStats.FilmedViews += (int)Math.Round((double)((float)views * (num2 / num)));
+				stats.FilmedViews += (int)Math.Round(views * (clipScore / totalScore));
 			}
 		}
 	}
@@ -397,7 +390,7 @@ internal class WeekStats
 		// and the best shot.
 		if (!string.IsNullOrEmpty(eventName) && !(score <= 0f))
 		{
-			eventScores[eventName] = (eventScores.TryGetValue(eventName, out var value) ? (value + score) : score);
+			eventScores[eventName] = eventScores.TryGetValue(eventName, out var total) ? total + score : score;
 			// The first positive moment always sets the best shot; later ones replace it only with
 			// strictly more views, so ties keep the earliest.
 			if (BestShotEvent == null || views > BestShotViews)
@@ -436,58 +429,58 @@ internal class WeekStats
 			}
 			return ru;
 		}
-		List<string> list = new List<string>();
-		list.Add(T($"Videos: {Videos}, views: {formatViews(TotalViews)}", $"Видео: {Videos}, просмотров: {formatViews(TotalViews)}"));
-		PlayerStats playerStats = players.Values.Where((PlayerStats p) => p.FilmedViews > 0).OrderByDescending((PlayerStats p) => p.FilmedViews).FirstOrDefault();
-		if (playerStats != null)
+		List<string> lines = new List<string>();
+		lines.Add(T($"Videos: {Videos}, views: {formatViews(TotalViews)}", $"Видео: {Videos}, просмотров: {formatViews(TotalViews)}"));
+		PlayerStats bestOperator = players.Values.Where(p => p.FilmedViews > 0).OrderByDescending(p => p.FilmedViews).FirstOrDefault();
+		if (bestOperator != null)
 		{
-			list.Add(T("Best camera operator: " + playerStats.Name + " (" + formatViews(playerStats.FilmedViews) + " views)", "Лучший оператор: " + playerStats.Name + " (" + formatViews(playerStats.FilmedViews) + " просмотров)"));
+			lines.Add(T("Best camera operator: " + bestOperator.Name + " (" + formatViews(bestOperator.FilmedViews) + " views)", "Лучший оператор: " + bestOperator.Name + " (" + formatViews(bestOperator.FilmedViews) + " просмотров)"));
 		}
 		if (BestShotEvent != null)
 		{
-			list.Add(T("Shot of the week: " + BestShotEvent + " by " + BestShotOperator + " (+" + formatViews(BestShotViews) + ")", "Кадр недели: " + BestShotEvent + ", снял " + BestShotOperator + " (+" + formatViews(BestShotViews) + ")"));
+			lines.Add(T("Shot of the week: " + BestShotEvent + " by " + BestShotOperator + " (+" + formatViews(BestShotViews) + ")", "Кадр недели: " + BestShotEvent + ", снял " + BestShotOperator + " (+" + formatViews(BestShotViews) + ")"));
 		}
 		if (eventScores.Count > 0)
 		{
-			string text = eventScores.OrderByDescending<KeyValuePair<string, float>, float>((KeyValuePair<string, float> e) => e.Value).First().Key;
-			list.Add(T("Most filmed: " + text, "Чаще всего в кадре: " + text));
+			string mostFilmed = eventScores.OrderByDescending(e => e.Value).First().Key;
+			lines.Add(T("Most filmed: " + mostFilmed, "Чаще всего в кадре: " + mostFilmed));
 		}
-		PlayerStats playerStats2 = players.Values.Where((PlayerStats p) => p.Deaths > 0).OrderByDescending((PlayerStats p) => p.Deaths).FirstOrDefault();
-		if (playerStats2 != null)
+		PlayerStats mostDeaths = players.Values.Where(p => p.Deaths > 0).OrderByDescending(p => p.Deaths).FirstOrDefault();
+		if (mostDeaths != null)
 		{
-			list.Add(T($"Died the most: {playerStats2.Name} ({playerStats2.Deaths})", $"Чаще всех умирал: {playerStats2.Name} ({playerStats2.Deaths})"));
+			lines.Add(T($"Died the most: {mostDeaths.Name} ({mostDeaths.Deaths})", $"Чаще всех умирал: {mostDeaths.Name} ({mostDeaths.Deaths})"));
 		}
 		// Totals under 1 are left out so a rounded value of 0 is never reported.
-		PlayerStats playerStats3 = players.Values.Where((PlayerStats p) => p.Damage >= 1f).OrderByDescending((PlayerStats p) => p.Damage).FirstOrDefault();
-		if (playerStats3 != null)
+		PlayerStats mostDamage = players.Values.Where(p => p.Damage >= 1f).OrderByDescending(p => p.Damage).FirstOrDefault();
+		if (mostDamage != null)
 		{
-			string text2 = Math.Round((double)playerStats3.Damage).ToString(CultureInfo.InvariantCulture);
-			list.Add(T("Took the most damage: " + playerStats3.Name + " (" + text2 + ")", "Больше всех получил урона: " + playerStats3.Name + " (" + text2 + ")"));
+			string damage = Math.Round(mostDamage.Damage).ToString(CultureInfo.InvariantCulture);
+			lines.Add(T("Took the most damage: " + mostDamage.Name + " (" + damage + ")", "Больше всех получил урона: " + mostDamage.Name + " (" + damage + ")"));
 		}
-		PlayerStats playerStats4 = players.Values.Where((PlayerStats p) => p.Revives > 0).OrderByDescending((PlayerStats p) => p.Revives).FirstOrDefault();
-		if (playerStats4 != null)
+		PlayerStats mostRevives = players.Values.Where(p => p.Revives > 0).OrderByDescending(p => p.Revives).FirstOrDefault();
+		if (mostRevives != null)
 		{
-			list.Add(T($"Revived the most: {playerStats4.Name} ({playerStats4.Revives})", $"Чаще всех воскресал: {playerStats4.Name} ({playerStats4.Revives})"));
+			lines.Add(T($"Revived the most: {mostRevives.Name} ({mostRevives.Revives})", $"Чаще всех воскресал: {mostRevives.Name} ({mostRevives.Revives})"));
 		}
 		// Names are sorted case-insensitively in the current culture, so order can differ between
 		// locales.
-		List<string> list2 = players.Values.Where((PlayerStats p) => p.Deaths == 0).Select((PlayerStats p) => p.Name).OrderBy((string n) => n, StringComparer.CurrentCultureIgnoreCase).ToList();
+		List<string> neverDied = players.Values.Where(p => p.Deaths == 0).Select(p => p.Name).OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase).ToList();
 		// If some but not all players avoided death they are listed; if everyone did, one summary
 		// line is used instead.
-		if (list2.Count > 0 && list2.Count < players.Count)
+		if (neverDied.Count > 0 && neverDied.Count < players.Count)
 		{
-			list.Add(T("Never died: " + string.Join(", ", list2), "Ни разу не умер: " + string.Join(", ", list2)));
+			lines.Add(T("Never died: " + string.Join(", ", neverDied), "Ни разу не умер: " + string.Join(", ", neverDied)));
 		}
-		else if (list2.Count > 0 && players.Count > 0)
+		else if (neverDied.Count > 0 && players.Count > 0)
 		{
-			list.Add(T("Nobody died this week", "За неделю никто не умер"));
+			lines.Add(T("Nobody died this week", "За неделю никто не умер"));
 		}
-		StringBuilder stringBuilder = new StringBuilder();
-		foreach (string item in list)
+		StringBuilder text = new StringBuilder();
+		foreach (string line in lines)
 		{
-			stringBuilder.AppendLine(item);
+			text.AppendLine(line);
 		}
 		// TrimEnd drops the final line break added by AppendLine.
-		return stringBuilder.ToString().TrimEnd();
+		return text.ToString().TrimEnd();
 	}
 }
