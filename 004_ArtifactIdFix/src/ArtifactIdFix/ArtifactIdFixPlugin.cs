@@ -8,7 +8,7 @@ using Zorro.Core;
 
 namespace ArtifactIdFix
 {
-    [global::ContentWarningPlugin("IxreRel.ArtifactIdFix", "1.0.0", false)]
+    [ContentWarningPlugin("IxreRel.ArtifactIdFix", "1.0.0", false)]
     [BepInPlugin("IxreRel.ArtifactIdFix", "ArtifactIdFix", "1.0.0")]
     public class ArtifactIdFixPlugin: BaseUnityPlugin
     {
@@ -72,7 +72,7 @@ namespace ArtifactIdFix
 
         [HarmonyPatch(typeof(ContentEventIDMapper), "GetContentEvent")]
         [HarmonyPrefix]
-        [HarmonyPriority(600)]
+        [HarmonyPriority(Priority.High)]
         private static bool ReadModdedArtifact(ushort id, ref ContentEvent __result)
         {
             EnsureFixed();
