@@ -102,7 +102,7 @@ namespace RussianFix
             var own = OwnedCamera.Match(text);
             if (own.Success)
             {
-                string owner = own.Groups[1].Value == "?" ? "?" : own.Groups[1].Value;
+                string owner = own.Groups[1].Value;
                 __instance.m_text.text = own.Groups[2].Success
                     ? "Сломанная камера: " + owner
                     : "Камера: " + owner;
