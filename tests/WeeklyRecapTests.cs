@@ -98,7 +98,7 @@ public class WeeklyRecapTests : GameTest
         Start("Failed room");
         Game.Spawn(PhotonNetwork.LocalPlayer);
         Game.Spawn(Bob).RPCA_PlayerDie();
-        Engine.Run(5f);
+        Engine.Run(5.1f);
         SurfaceNetworkHandler.RoomStats = new RoomStatsHolder { CurrentRun = 4 };
         new GameObject("Surface").AddComponent<SurfaceNetworkHandler>().RPC_QuotaFailed();
         Engine.Run(5f);
@@ -113,7 +113,7 @@ public class WeeklyRecapTests : GameTest
 
         Start("Another room");
         Game.Spawn(PhotonNetwork.LocalPlayer);
-        Engine.Run(5f);
+        Engine.Run(5.1f);
         new GameObject("Surface").AddComponent<SurfaceNetworkHandler>().RPCA_OnNewWeek(6);
         Engine.Run(4.1f);
         Assert.Equal("Videos: 0, views: 0\nNobody died this week", Modal.Instance.BodyText.text);
