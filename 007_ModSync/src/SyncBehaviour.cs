@@ -118,8 +118,8 @@ internal class SyncBehaviour : MonoBehaviourPunCallbacks
     private void ApplyHostSettings()
     {
         if (!(PhotonNetwork.CurrentRoom?.CustomProperties[SettingsKey] is string data)) return;
-        foreach (string id in HostSettings.Apply(SyncedSetting.Parse(data)))
-            ModSyncPlugin.Logger.LogInfo("Using host setting " + id);
+        foreach (string change in HostSettings.Apply(SyncedSetting.Parse(data)))
+            ModSyncPlugin.Logger.LogInfo("Using host setting " + change);
     }
 
     public override void OnPlayerEnteredRoom(Player newPlayer)
